@@ -32,9 +32,10 @@ namespace MailTo.Tests
         [Fact]
         public void SendsOneMailToEachRecipient()
         {
-            using (SmtpListener smtp = new SmtpListener(SmtpListener.FreePort()))
+            int port = SmtpListener.FreePort();
+            using (SmtpListener smtp = new SmtpListener(port))
             {
-                Assert.Equal("MailMSG:OK", Run(smtp.Port, "bob@example.com; ;carol@example.com", "<b>Hi</b>", "there"));
+                Assert.Equal("MailMSG:OK", Run(port, "bob@example.com; ;carol@example.com", "<b>Hi</b>", "there"));
 
                 Assert.Equal(new[] { "bob@example.com", "carol@example.com" }, smtp.Mails.Select(m => m.Recipient).OrderBy(r => r));
                 Assert.All(smtp.Mails, m =>
@@ -55,9 +56,10 @@ namespace MailTo.Tests
         [Fact]
         public void SendsNothingWithoutMessage()
         {
-            using (SmtpListener smtp = new SmtpListener(SmtpListener.FreePort()))
+            int port = SmtpListener.FreePort();
+            using (SmtpListener smtp = new SmtpListener(port))
             {
-                Assert.Equal("MailMSG:OK", Run(smtp.Port, "bob@example.com"));
+                Assert.Equal("MailMSG:OK", Run(port, "bob@example.com"));
                 Assert.Empty(smtp.Mails);
             }
         }

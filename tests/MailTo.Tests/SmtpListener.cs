@@ -19,15 +19,23 @@ namespace MailTo.Tests
         }
 
         public readonly List<Mail> Mails = new List<Mail>();
-        public readonly int Port;
         private readonly TcpListener listener;
 
         public SmtpListener(int port)
         {
-            Port = port;
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            new Thread(Accept) { IsBackground = true }.Start();
+            //逐一處理連線，Dispose 後停止
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (TcpClient client = listener.AcceptTcpClient())
+                            Serve(client.GetStream());
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -39,86 +47,55 @@ namespace MailTo.Tests
             {
                 try
                 {
-                    TcpListener probe = new TcpListener(IPAddress.Loopback, port);
-                    probe.Start();
-                    probe.Stop();
+                    new SmtpListener(port).Dispose();
                     return port;
                 }
                 catch (SocketException) { }
             }
         }
 
-        private void Accept()
+        private void Serve(NetworkStream stream)
         {
-            try
+            StreamReader reader = new StreamReader(stream);
+            StreamWriter writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\r\n" };
+            List<string> recipients = new List<string>();
+            string password = null, line;
+            writer.WriteLine("220 localhost");
+            while ((line = reader.ReadLine()) != null)
             {
-                while (true)
+                switch (line.Split(' ')[0].ToUpperInvariant())
                 {
-                    TcpClient client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    case "EHLO":
+                        writer.WriteLine("250-localhost\r\n250 AUTH LOGIN");
+                        continue;
+                    case "AUTH":
+                        writer.WriteLine("334 VXNlcm5hbWU6");
+                        reader.ReadLine();
+                        writer.WriteLine("334 UGFzc3dvcmQ6");
+                        password = Encoding.UTF8.GetString(Convert.FromBase64String(reader.ReadLine()));
+                        writer.WriteLine("235 OK");
+                        continue;
+                    case "QUIT":
+                        writer.WriteLine("221 Bye");
+                        return;
+                    case "RCPT":
+                        recipients.Add(line.Substring(line.IndexOf(':') + 1).Trim(' ', '<', '>'));
+                        break;
+                    case "RSET":
+                        recipients.Clear();
+                        break;
+                    case "DATA":
+                        writer.WriteLine("354 End data with <CR><LF>.<CR><LF>");
+                        StringBuilder data = new StringBuilder();
+                        while ((line = reader.ReadLine()) != ".")
+                            data.AppendLine(line);
+                        lock (Mails)
+                            foreach (string recipient in recipients)
+                                Mails.Add(new Mail { Recipient = recipient, Data = data.ToString(), Password = password });
+                        recipients.Clear();
+                        break;
                 }
-            }
-            catch (SocketException) { }          //Dispose 後停止
-            catch (ObjectDisposedException) { }
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                NetworkStream stream = client.GetStream();
-                StreamReader reader = new StreamReader(stream, Encoding.ASCII);
-                StreamWriter writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                List<string> recipients = new List<string>();
-                string password = null, line;
-                writer.WriteLine("220 localhost");
-                while ((line = reader.ReadLine()) != null)
-                {
-                    string[] words = line.Split(' ');
-                    switch (words[0].ToUpperInvariant())
-                    {
-                        case "EHLO":
-                            writer.WriteLine("250-localhost");
-                            writer.WriteLine("250 AUTH LOGIN");
-                            break;
-                        case "AUTH":
-                            //帳號可能隨 AUTH LOGIN 一起送出
-                            if (words.Length < 3)
-                            {
-                                writer.WriteLine("334 VXNlcm5hbWU6");
-                                reader.ReadLine();
-                            }
-                            writer.WriteLine("334 UGFzc3dvcmQ6");
-                            password = Encoding.UTF8.GetString(Convert.FromBase64String(reader.ReadLine()));
-                            writer.WriteLine("235 OK");
-                            break;
-                        case "RCPT":
-                            recipients.Add(line.Substring(line.IndexOf(':') + 1).Trim().Trim('<', '>'));
-                            writer.WriteLine("250 OK");
-                            break;
-                        case "RSET":
-                            recipients.Clear();
-                            writer.WriteLine("250 OK");
-                            break;
-                        case "DATA":
-                            writer.WriteLine("354 End data with <CR><LF>.<CR><LF>");
-                            StringBuilder data = new StringBuilder();
-                            while ((line = reader.ReadLine()) != null && line != ".")
-                                data.AppendLine(line);
-                            lock (Mails)
-                                foreach (string recipient in recipients)
-                                    Mails.Add(new Mail { Recipient = recipient, Data = data.ToString(), Password = password });
-                            recipients.Clear();
-                            writer.WriteLine("250 OK");
-                            break;
-                        case "QUIT":
-                            writer.WriteLine("221 Bye");
-                            return;
-                        default:    //HELO、MAIL
-                            writer.WriteLine("250 OK");
-                            break;
-                    }
-                }
+                writer.WriteLine("250 OK");    //HELO、MAIL、RCPT、RSET、DATA
             }
         }
 
