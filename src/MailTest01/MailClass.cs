@@ -122,7 +122,7 @@ namespace MailTest01
             //設定格式
             mail.BodyFormat = System.Web.Mail.MailFormat.Html;
 
-            System.Web.Mail.SmtpMail.SmtpServer = mc.StmpServer + ":" + mc.StmpPort.ToString();
+            System.Web.Mail.SmtpMail.SmtpServer = mc.StmpServer;
             mail.Body = msg; //郵件內容
             System.Web.Mail.SmtpMail.Send(mail);
         }

@@ -23,24 +23,23 @@ namespace MailTo
             string[] toman = args[7].Split(';');         //收件者Mail
           
             
-            //宣告MailConfig
-            MailTest01.MailConfig mc = new MailTest01.MailConfig()
-            {
-                FormAddress = args[1],    //寄件者Mail
-                MailUserName = name,       //寄件者
-                MailTitle = MailName,   //郵件標題
-                StmpServer = args[3],     //SMTP伺服器
-                StmpPort = Convert.ToInt16(args[4]), //SMTP伺服器port
-                Account = args[1],     //SMTP帳號
-                Password = DeCode(args[2]),   //SMTP密碼
-                EnableSsl = Boolean.Parse(args[5])  //是否啟用SSL
-            };
-
             try
             {
                 //若有多位收件者
                 for (int i = 0; i < toman.Length; i++)
                 {
+                    //宣告MailConfig
+                    MailTest01.MailConfig mc = new MailTest01.MailConfig()
+                    {
+                        FormAddress = args[1],    //寄件者Mail
+                        MailUserName = name,       //寄件者
+                        MailTitle = MailName,   //郵件標題
+                        StmpServer = args[3],     //SMTP伺服器
+                        StmpPort = Convert.ToInt16(args[4]), //SMTP伺服器port
+                        Account = args[1],     //SMTP帳號
+                        Password = DeCode(args[2]),   //SMTP密碼
+                        EnableSsl = Boolean.Parse(args[5])  //是否啟用SSL
+                    };
                     mc.MailToAddress = toman[i].Trim();
                     //宣告Mail類別
                     MailTest01.MailClass mailobj = new MailTest01.MailClass(mc);

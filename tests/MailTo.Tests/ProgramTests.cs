@@ -63,5 +63,16 @@ namespace MailTo.Tests
                 Assert.Empty(smtp.Mails);
             }
         }
+
+        [Fact]
+        public void Port465SendsOneMailToEachRecipient()
+        {
+            using (SmtpListener smtp = new SmtpListener(465))
+            {
+                Assert.Equal("MailMSG:OK", Run(465, "bob@example.com;carol@example.com;dave@example.com", "hi"));
+
+                Assert.Equal(new[] { "bob@example.com", "carol@example.com", "dave@example.com" }, smtp.Mails.Select(m => m.Recipient).OrderBy(r => r));
+            }
+        }
     }
 }
