@@ -89,9 +89,8 @@ namespace MailTo.Tests
                         StringBuilder data = new StringBuilder();
                         while ((line = reader.ReadLine()) != ".")
                             data.AppendLine(line);
-                        lock (Mails)
-                            foreach (string recipient in recipients)
-                                Mails.Add(new Mail { Recipient = recipient, Data = data.ToString(), Password = password });
+                        foreach (string recipient in recipients)
+                            Mails.Add(new Mail { Recipient = recipient, Data = data.ToString(), Password = password });
                         recipients.Clear();
                         break;
                 }
