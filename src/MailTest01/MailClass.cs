@@ -3,6 +3,7 @@ using System.Text;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Runtime.ExceptionServices;
 
 namespace MailTest01
 {
@@ -36,12 +37,16 @@ namespace MailTest01
                 else if(mc.StmpPort == 465)
                 {
                     //啟動寄mail功能
+                    Exception error = null;
                     ThreadStart ts = new ThreadStart(delegate
                     {
-                        Mail465(msg);
+                        try { Mail465(msg); }
+                        catch (Exception ex) { error = ex; }
                     });
                     Thread writethread = new Thread(ts);
                     writethread.Start();
+                    writethread.Join();      //等它寄完，並將其例外交回呼叫端
+                    if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
                 }
 
 
@@ -81,10 +86,15 @@ namespace MailTest01
 
 
 
-                mySmtp.Send(myMail);                       //進行Email的寄送(同步)
-
-                mySmtp = null;                      //註銷
-                myMail.Dispose();                   //釋放所有被此處所使用的resource
+                try
+                {
+                    mySmtp.Send(myMail);                       //進行Email的寄送(同步)
+                }
+                finally
+                {
+                    mySmtp.Dispose();                   //註銷，寄送失敗時亦同
+                    myMail.Dispose();                   //釋放所有被此處所使用的resource
+                }
 
 			}
 			catch

@@ -51,6 +51,7 @@ namespace MailTo.Tests
         public void PrintsFailureWhenNoServerAnswers()
         {
             Assert.Equal("MailMSG:Failure", Run(SmtpListener.FreePort(), "bob@example.com", "hi"));
+            Assert.Equal("MailMSG:Failure", Run(465, "bob@example.com", "hi"));
         }
 
         [Fact]
