@@ -80,7 +80,7 @@ namespace MailTest01
                 myMail.BodyEncoding = Encoding.UTF8;
 
                 SmtpClient mySmtp = new SmtpClient(mc.StmpServer, mc.StmpPort);                 //SMTP設定:IP、Port
-                mySmtp.Credentials = (System.Net.ICredentialsByHost) new System.Net.NetworkCredential(mc.Account, mc.Password);            //以這組帳密與伺服器端驗證
+                mySmtp.Credentials = new System.Net.NetworkCredential(mc.Account, mc.Password);            //以這組帳密與伺服器端驗證
                 mySmtp.EnableSsl = mc.EnableSsl;	    //是否啟動SSL
 
 
