@@ -145,21 +145,21 @@ namespace MailTest01
         /// </summary>
         private bool CheckData()
         {
-            bool isEmpty = true;
+            bool isFilled = true;
 
             string[] strArr = {mc.FormAddress,mc.MailUserName,mc.MailToAddress,
                                mc.MailTitle,mc.StmpServer,mc.Account,mc.Password};
 
             //字串型態不為空
             foreach (string item in strArr)
-            if (item == null || item.Equals("")) isEmpty = false;
+            if (item == null || item.Equals("")) isFilled = false;
               
 
             //數值型態不為空
-            if (!(mc.StmpPort.ToString().Length > 0)) isEmpty = false;
+            if (!(mc.StmpPort.ToString().Length > 0)) isFilled = false;
 
 
-            return isEmpty;
+            return isFilled;
         }
 
         #endregion
