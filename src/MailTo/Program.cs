@@ -19,7 +19,7 @@ namespace MailTo
             }
 
             string name = args[0].Replace("_", " ");    //寄件者姓名，底線改為空格
-            string MailName = args[8].Replace("_", " "); //信件標題，底線改為空格
+            string mailTitle = args[8].Replace("_", " "); //信件標題，底線改為空格
             string[] toman = args[7].Split(';');         //收件者Mail
           
             
@@ -33,7 +33,7 @@ namespace MailTo
                     {
                         FormAddress = args[1],    //寄件者Mail
                         MailUserName = name,       //寄件者
-                        MailTitle = MailName,   //郵件標題
+                        MailTitle = mailTitle,   //郵件標題
                         StmpServer = args[3],     //SMTP伺服器
                         StmpPort = Convert.ToInt16(args[4]), //SMTP伺服器port
                         Account = args[1],     //SMTP帳號
