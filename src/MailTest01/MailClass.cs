@@ -59,7 +59,7 @@ namespace MailTest01
 
         }
 
-        #region Port橡587，爲STARTTLS加密協議
+        #region Port為587，爲STARTTLS加密協議
         /// <summary>
         /// FUNCTION: MailClass port為587 可執行緒
         /// </summary>
@@ -105,7 +105,7 @@ namespace MailTest01
         }
         #endregion
 
-        #region Port橡465，ssl加密協議
+        #region Port爲465，ssl加密協議
         /// <summary>
         /// FUNCTION: MailClass port爲465, 協議ssl 可執行緒
         /// </summary>
